@@ -6,13 +6,13 @@ namespace Calbevia.XProtect
 	internal sealed class CamerasFormData : Credentials
 	{
 		/// <summary>
-		/// Both lists start empty so handlers can read them without a null check. EventFqids has no
-		/// such default and stays null unless the form sets it.
+		/// The lists start empty so handlers can read them without a null check.
 		/// </summary>
 		public CamerasFormData()
 		{
 			CameraNames = new List<string>() { };
 			CameraFqids = new List<string>() { };
+			EventFqids = new List<string>() { };
 		}
 
 		/// <summary>

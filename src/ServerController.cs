@@ -161,8 +161,7 @@ namespace Calbevia.XProtect
                          throw new Exception(string.Format("Device Id {0} is not a valid device id.", form.DeviceId));
             device.SetLogfile(Logfile);
 
-            // Returns an empty string. The device is only looked up and checked here.
-            return "";
+            return $"{{ \"success\":true, \"data\":{_serializer.Serialize(device.GetCameraNames(), SerializeFormat.Json)}, \"errorList\":null }}";
         }
 
         [RadlMethod(3, "Start Recording on one or more cameras")]
@@ -239,8 +238,7 @@ namespace Calbevia.XProtect
                          throw new Exception(string.Format("Device Id {0} is not a valid device id.", form.DeviceId));
             device.SetLogfile(Logfile);
 
-			// Returns an empty string. The device is only looked up and checked here.
-			return string.Empty;
+			return $"{{ \"success\":true, \"data\":{_serializer.Serialize(device.GetUserDefinedEvents(), SerializeFormat.Json)}, \"errorList\":null }}";
         }
 
 
@@ -427,16 +425,17 @@ namespace Calbevia.XProtect
             try
             {
                 var isUpdate = true;
-                // On an update the stored instance is kept and the posted contract is not copied
-                // into it. Only the inputs and outputs are refreshed.
-                var instance = GetDeviceFromId(contract.Id);
-                if (instance == null)
+                // The posted contract is connected with; on an update it replaces the stored
+                // instance only once the connection has succeeded.
+                var stored = GetDeviceFromId(contract.Id);
+                if (stored == null)
                 {
 					Logfile.Debug("CreateAndConnectToSystem() new");
 
 					isUpdate = false;
-                    instance = new ServerInstance(contract);
                 }
+
+                var instance = new ServerInstance(contract);
 
                 instance.SetLogfile(Logfile);
 
@@ -454,9 +453,9 @@ namespace Calbevia.XProtect
 
 				if (isUpdate)
 				{
-					// The old entry is removed and then added again so it appears only once before
-					// saving.
-					DeviceContainer.Devices.Remove(instance);
+					// The stored entry is removed and the new one added so the server appears only
+					// once before saving.
+					DeviceContainer.Devices.Remove(stored);
 				}
 
 				DeviceContainer.Devices.Add(instance);

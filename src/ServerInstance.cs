@@ -122,7 +122,10 @@ namespace Calbevia.XProtect
                     AbortEvents[cameraId].Set();
 
                     Logfile.DebugFormat("Killing off previous Start Recording operation for camera Id {0}", cameraId);
-                    thread.Join(5000);
+                    // The timer thread itself stops through here when its duration elapses; it
+                    // does not wait for itself.
+                    if (thread != Thread.CurrentThread)
+                        thread.Join(5000);
                 }
                 catch
                 {
@@ -211,6 +214,8 @@ namespace Calbevia.XProtect
 
                 if (!SDKEnvironment.IsLoggedIn(uri))
                 {
+                    // The refused credentials are dropped, so that other servers connect afresh.
+                    Logout();
                     throw new Exception("Could not connect to " + address + " using your current credentials");
                 }
             }
@@ -238,9 +243,9 @@ namespace Calbevia.XProtect
                 // or StopRecording ends the thread without stopping.
                 if (!m.Stop.WaitOne(m.DurationSeconds * 1000))
                 {
-                    // The call goes through StopRecording, which logs in again and looks up this
-                    // camera's own DurationThreads entry, the thread now running here. It then
-                    // Joins that thread with a five-second timeout before sending the stop.
+                    // The call goes through StopRecording, which logs in again and finds this
+                    // camera's own DurationThreads entry, the thread now running here, which it
+                    // does not Join, so the stop is sent at once.
                     StopRecording(new CamerasFormData { CameraFqids = new List<string> { m.Id } }, string.Empty);
                 }
                 else
@@ -262,7 +267,8 @@ namespace Calbevia.XProtect
 
             // The full configuration tree is walked again on every call, and the cache is cleared
             // and rebuilt from the result.
-            var items = FindAllCameras(Configuration.Instance.GetItems());
+            // A camera that stands in several folders is listed once.
+            var items = RemoveDuplicates(FindAllCameras(Configuration.Instance.GetItems()));
             Cameras.Clear();
 
             foreach (var i in items)
