@@ -16,7 +16,7 @@ namespace VideoOS.Platform.SDK
 	{
 		private static readonly Dictionary<string, NetworkCredential> Connected = new Dictionary<string, NetworkCredential>();
 		private static readonly HashSet<string> LoggedIn = new HashSet<string>();
-		private static XElement _site = new XElement("Site");
+		private static XElement _site;
 
 		/// <summary>
 		/// Reads the site file afresh and drops every connection.

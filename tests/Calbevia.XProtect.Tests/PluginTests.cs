@@ -69,10 +69,15 @@ namespace Calbevia.XProtect.Tests
 			return handler(clone);
 		}
 
-		private static string Create(ServerController controller, string name = "HQ", string password = "secret", string id = null)
+		private static string Post(ServerController controller, Func<ServerController, string> handler, string name, string password, string id = null)
 		{
 			var contract = new { Id = id, Name = name, IPAddress = "127.0.0.1", Domain = "", Username = "admin", Password = password };
-			return Call(controller, c => c.PostServerCreatePageJson(), body: JsonConvert.SerializeObject(contract));
+			return Call(controller, handler, body: JsonConvert.SerializeObject(contract));
+		}
+
+		private static string Create(ServerController controller, string name = "HQ", string password = "secret")
+		{
+			return Post(controller, c => c.PostServerCreatePageJson(), name, password);
 		}
 
 		private static JArray Data(string answer)
@@ -170,8 +175,7 @@ namespace Calbevia.XProtect.Tests
 		{
 			var controller = Start(new CalbeviaXProtect());
 			var id = Create(controller);
-			Func<string, string, string> save = (name, password) => Call(controller, c => c.PostServerConfigurationPageJson(),
-				body: JsonConvert.SerializeObject(new { Id = id, Name = name, IPAddress = "127.0.0.1", Username = "admin", Password = password }));
+			Func<string, string, string> save = (name, password) => Post(controller, c => c.PostServerConfigurationPageJson(), name, password, id);
 
 			Assert.Equal(id, save("Renamed", "secret"));
 			Assert.Equal(new[] { "Renamed" }, Names(Start(new CalbeviaXProtect())));
