@@ -1,5 +1,6 @@
 using Infinias.EAC.RuleAction.Discovery;
 using log4net;
+using Newtonsoft.Json;
 using System;
 using System.Collections;
 using System.Linq;
@@ -41,7 +42,7 @@ namespace Calbevia.XProtect
             Login();
 
             if (input.CameraFqids.Count == 0)
-                return $"{{ \"success\":false, \"data\":null, \"errorList\":No Camera FQIDs were supplied! }}";
+                return $"{{ \"success\":false, \"data\":null, \"errorList\":\"No Camera FQIDs were supplied!\" }}";
 
             var results = string.Empty;
 
@@ -50,7 +51,7 @@ namespace Calbevia.XProtect
                 var fqid = FQIDFromCameraId(cameraId);
 
                 if (fqid == null)
-                    return $"{{ \"success\":false, \"data\":null, \"errorList\":FQID {cameraId} does not exist! }}";
+                    return $"{{ \"success\":false, \"data\":null, \"errorList\":{JsonConvert.ToString($"FQID {cameraId} does not exist!")} }}";
 
                 try
                 {
@@ -83,16 +84,18 @@ namespace Calbevia.XProtect
                 {
                     Logfile.DebugFormat("Duration for camera Id {0} is non-zero, so starting a thread to manage stopping recording", cameraId);
                     // A fresh event and thread replace any earlier ones for this camera, so each
-                    // camera has at most one stored timer.
+                    // camera has at most one stored timer; the earlier event is released.
+                    if (AbortEvents.TryGetValue(cameraId, out var previous))
+                        previous.Dispose();
                     AbortEvents[cameraId] = new AutoResetEvent(false);
                     DurationThreads[cameraId] = new Thread(StartRecordingElapsed) { IsBackground = true };
                     DurationThreads[cameraId].Start(new DurationElapsedContract(cameraId, input.Duration, AbortEvents[cameraId]));
                 }
             }
 
-            // The reply collects each server response with a leading comma, for example ",A,B" for
-            // two responses, and gives null when there were none.
-            return $"{{ \"success\":true, \"data\":null, \"errorList\":{(results.Length > 0 ? results : "null")} }}";
+            // The reply joins the server responses into one JSON string, for example "A,B" for two
+            // responses, and gives null when there were none.
+            return $"{{ \"success\":true, \"data\":null, \"errorList\":{(results.Length > 0 ? JsonConvert.ToString(results.Substring(1)) : "null")} }}";
         }
 
         public string StopRecording(CamerasFormData input, string format)
@@ -102,7 +105,7 @@ namespace Calbevia.XProtect
             Login();
 
             if (input.CameraFqids.Count == 0)
-                return $"{{ \"success\":false, \"data\":null, \"errorList\":No Camera FQIDs were supplied! }}";
+                return $"{{ \"success\":false, \"data\":null, \"errorList\":\"No Camera FQIDs were supplied!\" }}";
 
 
             var results = string.Empty;
@@ -112,7 +115,7 @@ namespace Calbevia.XProtect
                 var fqid = FQIDFromCameraId(cameraId);
 
                 if (fqid == null)
-                    return $"{{ \"success\":false, \"data\":null, \"errorList\":FQID {cameraId} does not exist! }}";
+                    return $"{{ \"success\":false, \"data\":null, \"errorList\":{JsonConvert.ToString($"FQID {cameraId} does not exist!")} }}";
 
                 // A manual stop also cancels this camera's pending timed stop, so the timer thread
                 // does not send a second stop once its duration elapses.
@@ -140,7 +143,7 @@ namespace Calbevia.XProtect
                     results += $",{r.ToString()}";
             }
 
-            return $"{{ \"success\":true, \"data\":null, \"errorList\":{(results.Length > 0 ? results : "null")} }}";
+            return $"{{ \"success\":true, \"data\":null, \"errorList\":{(results.Length > 0 ? JsonConvert.ToString(results.Substring(1)) : "null")} }}";
         }
 
         public string SendUserDefinedEvent(CamerasFormData input, string format)
@@ -150,7 +153,7 @@ namespace Calbevia.XProtect
             Login();
 
             if (input.EventFqids.Count == 0)
-                return $"{{ \"success\":false, \"data\":null, \"errorList\":No Event FQIDs were supplied! }}";
+                return $"{{ \"success\":false, \"data\":null, \"errorList\":\"No Event FQIDs were supplied!\" }}";
 
             var results = string.Empty;
 
@@ -159,7 +162,7 @@ namespace Calbevia.XProtect
                 var fqid = FQIDFromTriggerId(eventId);
 
                 if (fqid == null)
-                    return $"{{ \"success\":false, \"data\":null, \"errorList\":FQID {eventId} does not exist! }}";
+                    return $"{{ \"success\":false, \"data\":null, \"errorList\":{JsonConvert.ToString($"FQID {eventId} does not exist!")} }}";
 
                 Logfile.DebugFormat("Calling Send User-Defined Event for Camera {0}", eventId);
                 // Each id is sent the trigger command with no data. The first unknown id ends the
@@ -170,7 +173,7 @@ namespace Calbevia.XProtect
                     results += $",{r.ToString()}";
             }
 
-            return $"{{ \"success\":true, \"data\":null, \"errorList\":{(results.Length > 0 ? results : "null")} }}";
+            return $"{{ \"success\":true, \"data\":null, \"errorList\":{(results.Length > 0 ? JsonConvert.ToString(results.Substring(1)) : "null")} }}";
         }
 
         private void Login()
@@ -253,9 +256,9 @@ namespace Calbevia.XProtect
                     Logfile.DebugFormat("RecordingElapsed thread told to stop for Camera {0}", m.Id);
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                // noop
+                Logfile.Error("Timed StopRecording failed for Camera " + m.Id, ex);
             }
         }
 

@@ -254,14 +254,21 @@ namespace Calbevia.XProtect.Tests
 		}
 
 		[Fact]
-		public void StartRecording_WithNoOrAnUnknownCamera_AnswersTheError()
+		public void StartRecording_WithNoUnknownOrRemovedCamera_AnswersTheErrorInJson()
 		{
 			var controller = Start(new CalbeviaXProtect());
 			var id = Create(controller);
 
-			Assert.Contains("No Camera FQIDs were supplied!", Call(controller, c => c.PutServerCameras(), form: $"deviceId={id}&Recording=true"));
-			Assert.Contains("FQID nope does not exist!", Call(controller, c => c.PutServerCameras(), form: $"deviceId={id}&cameraFqids=nope&Recording=true"));
+			Func<string, JToken> start = cameras => JObject.Parse(Call(controller, c => c.PutServerCameras(), form: $"deviceId={id}{cameras}&Recording=true"))["errorList"];
+
+			Assert.Equal("No Camera FQIDs were supplied!", (string)start(""));
+			Assert.Equal("FQID \"x\" does not exist!", (string)start("&cameraFqids=\"x\""));
 			Assert.Empty(Commands());
+
+			// Gate leaves the VMS while this server still lists it; the VMS's response is the answer.
+			File.WriteAllText(Environment.GetEnvironmentVariable("VMS_SITE"), Site.Replace("<Camera name='Gate' id='" + Gate + "'/>", ""));
+			Create(controller, "Fresh");
+			Assert.StartsWith(Gate, (string)start("&cameraFqids=" + Gate));
 		}
 
 		[Fact]
@@ -281,7 +288,7 @@ namespace Calbevia.XProtect.Tests
 			var controller = Start(new CalbeviaXProtect());
 			var id = Create(controller);
 
-			Assert.Contains("No Event FQIDs were supplied!", Call(controller, c => c.PutServerEvents(), form: "deviceId=" + id));
+			Assert.Equal("No Event FQIDs were supplied!", (string)JObject.Parse(Call(controller, c => c.PutServerEvents(), form: "deviceId=" + id))["errorList"]);
 			Call(controller, c => c.PutServerEvents(), form: $"deviceId={id}&eventFqids={Alarm}");
 
 			Assert.Equal(new[] { "Control.TriggerCommand" }, Commands());
