@@ -10,9 +10,9 @@ namespace Calbevia.XProtect
 		/// </summary>
 		public CamerasFormData()
 		{
-			CameraNames = new List<string>() { };
-			CameraFqids = new List<string>() { };
-			EventFqids = new List<string>() { };
+			CameraNames = new List<string>();
+			CameraFqids = new List<string>();
+			EventFqids = new List<string>();
 		}
 
 		/// <summary>

@@ -149,15 +149,13 @@ namespace Calbevia.XProtect
         {
             Logfile.Debug("GetServerCameras()");
 
-            // An empty format becomes null. It is read here but not used further in this method.
-            var format = !string.IsNullOrEmpty(Request.QueryString["format"].Value) ? Request.QueryString["format"].Value : null;
             var queryString = Request.QueryString.ToString(true);
 
             // get our device
             var form = _serializer.Deserialize<CamerasFormData>(queryString, SerializeFormat.Querystring);
             // An unknown deviceId throws instead of returning an error string. The host decides
             // how to answer.
-            var device = (GetDeviceFromId(form.DeviceId)) ??
+            var device = GetDeviceFromId(form.DeviceId) ??
                          throw new Exception(string.Format("Device Id {0} is not a valid device id.", form.DeviceId));
             device.SetLogfile(Logfile);
 
@@ -197,7 +195,7 @@ namespace Calbevia.XProtect
             var format = !string.IsNullOrEmpty(Request.Form["format"].Value) ? Request.Form["format"].Value : "json";
 
             // get our device and turn on or off recording for the specified camera(s)
-            var device = (GetDeviceFromId(form.DeviceId)) ??
+            var device = GetDeviceFromId(form.DeviceId) ??
                          throw new Exception(string.Format("Device Id {0} is not a valid device id.", form.DeviceId));
             device.SetLogfile(Logfile);
 
@@ -229,12 +227,11 @@ namespace Calbevia.XProtect
         {
             Logfile.Debug("GetServerEvents()");
 
-            var format = !string.IsNullOrEmpty(Request.QueryString["format"].Value) ? Request.QueryString["format"].Value : null;
             var queryString = Request.QueryString.ToString(true);
 
             // get our device
             var form = _serializer.Deserialize<CamerasFormData>(queryString, SerializeFormat.Querystring);
-            var device = (GetDeviceFromId(form.DeviceId)) ??
+            var device = GetDeviceFromId(form.DeviceId) ??
                          throw new Exception(string.Format("Device Id {0} is not a valid device id.", form.DeviceId));
             device.SetLogfile(Logfile);
 
@@ -261,7 +258,7 @@ namespace Calbevia.XProtect
             var format = !string.IsNullOrEmpty(Request.Form["format"].Value) ? Request.Form["format"].Value : "json";
 
             // get our device
-            var device = (GetDeviceFromId(form.DeviceId)) ??
+            var device = GetDeviceFromId(form.DeviceId) ??
                          throw new Exception(string.Format("Device Id {0} is not a valid device id.", form.DeviceId));
             device.SetLogfile(Logfile);
 
@@ -297,8 +294,7 @@ namespace Calbevia.XProtect
                 var formContract = _serializer.Deserialize<DeviceIdContract>(queryString, SerializeFormat.Querystring);
 				var device = GetDeviceFromId(formContract);
                 var contract = new ServerInstanceContract(device);
-                var result = _serializer.Serialize(contract, SerializeFormat.Json);
-                return result;
+                return _serializer.Serialize(contract, SerializeFormat.Json);
             }
             catch (Exception ex)
             {
@@ -330,8 +326,7 @@ namespace Calbevia.XProtect
             Logfile.Debug("GetServerCreatePageJson()");
 
             var contract = new ServerInstanceContract();
-            var result = _serializer.Serialize(contract, SerializeFormat.Json);
-            return result;
+            return _serializer.Serialize(contract, SerializeFormat.Json);
         }
 
         public string PostServerCreatePageJson()

@@ -76,7 +76,7 @@ namespace Calbevia.XProtect
                 var response = EnvironmentManager.Instance.SendMessage(new Message(MessageId.Control.StartRecordingCommand), fqid);
 
                 foreach (var r in response)
-                    results += $",{r.ToString()}";
+                    results += $",{r}";
 
                 // A duration of zero or less starts recording with no timed stop; only a positive
                 // value starts a background thread that stops recording later.
@@ -140,7 +140,7 @@ namespace Calbevia.XProtect
                 var response = EnvironmentManager.Instance.SendMessage(new Message(MessageId.Control.StopRecordingCommand), fqid);
 
                 foreach (var r in response)
-                    results += $",{r.ToString()}";
+                    results += $",{r}";
             }
 
             return $"{{ \"success\":true, \"data\":null, \"errorList\":{(results.Length > 0 ? JsonConvert.ToString(results.Substring(1)) : "null")} }}";
@@ -170,7 +170,7 @@ namespace Calbevia.XProtect
                 var response = EnvironmentManager.Instance.SendMessage(new Message(MessageId.Control.TriggerCommand, null), fqid);
 
                 foreach (var r in response)
-                    results += $",{r.ToString()}";
+                    results += $",{r}";
             }
 
             return $"{{ \"success\":true, \"data\":null, \"errorList\":{(results.Length > 0 ? JsonConvert.ToString(results.Substring(1)) : "null")} }}";

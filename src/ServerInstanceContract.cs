@@ -60,8 +60,7 @@ namespace Calbevia.XProtect
 		/// </summary>
 		public override bool Validate()
 		{
-			var valid = true;
-			return valid;
+			return true;
 		}
 	}
 }
