@@ -303,58 +303,52 @@ namespace Calbevia.XProtect
             return retval;
         }
 
-        private List<Item> FindAllCameras(List<Item> folders)
+        private List<Item> FindAllCameras(List<Item> items)
         {
             var retval = new List<Item>();
 
-            foreach (var folder in folders)
+            foreach (var item in items)
             {
                 // Folder items are searched recursively, and only their children are collected;
                 // the folder itself is never added.
-                if (folder.FQID.FolderType != FolderType.No)
+                if (item.FQID.FolderType != FolderType.No)
                 {
-                    retval.AddRange(FindAllCameras(folder.GetChildren()));
+                    retval.AddRange(FindAllCameras(item.GetChildren()));
                     continue;
                 }
 
-                if (folder.FQID.FolderType != FolderType.No)
-                    continue;
-
-                if (folder.FQID.Kind != Kind.Camera)
+                if (item.FQID.Kind != Kind.Camera)
                     continue;
 
                 // Contains skips an item already found at this level. Items returned from nested
                 // folders are added without this check.
-                if (retval.Contains(folder))
+                if (retval.Contains(item))
                     continue;
 
-                retval.Add(folder);
+                retval.Add(item);
             }
 
             return retval;
         }
 
-        private List<Item> FindAllUserDefinedEvents(List<Item> folders)
+        private List<Item> FindAllUserDefinedEvents(List<Item> items)
         {
             var retval = new List<Item>();
 
-            foreach (var folder in folders)
+            foreach (var item in items)
             {
-                if (folder.FQID.FolderType != FolderType.No)
+                if (item.FQID.FolderType != FolderType.No)
                 {
-                    retval.AddRange(FindAllUserDefinedEvents(folder.GetChildren()));
+                    retval.AddRange(FindAllUserDefinedEvents(item.GetChildren()));
                     continue;
                 }
 
-                if (folder.FQID.FolderType != FolderType.No)
-                    continue;
-
-                if (folder.FQID.Kind != Kind.TriggerEvent)
+                if (item.FQID.Kind != Kind.TriggerEvent)
                     continue;
 
                 // Unlike the camera search, user-defined events are not checked for duplicates
                 // here.
-                retval.Add(folder);
+                retval.Add(item);
             }
 
             return retval;
